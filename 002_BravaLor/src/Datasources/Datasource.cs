@@ -62,6 +62,17 @@ namespace BravaLor.Datasources {
             fireLog(LogLevel.Info, "Datasource Test()");
             testDatasource();
         }
+
+        /// <summary>
+        /// The next Count records, one JSON object a line, as ToFiles writes them.
+        /// </summary>
+        public string Preview(int Count = 100) {
+            return string.Join(Environment.NewLine, getNextNumberReplicationDataRecordSet(Count).Records.Select(record => record.AsJSON()));
+        }
+
+        public IEnumerable<string> ToFiles(string Path, string Name, int RecordsPerFile) {
+            return writeToFile(Path, Name, RecordsPerFile);
+        }
         
         /// <summary>
         /// Fetching a preview takes those records out of the endpoints, so a later export does not

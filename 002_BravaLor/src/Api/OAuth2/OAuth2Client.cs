@@ -4,9 +4,17 @@ using BravaLor.Datasources.Support;
 using System;
 using System.Net;
 using System.Windows.Forms;
+using System.Security.Cryptography;
+using Newtonsoft.Json;
 
 namespace BravaLor.Api.OAuth2
 {
+    /// <summary>
+    /// Lists the four OAuth2 grant types a client can be configured with.
+    /// </summary>
+    public enum GrantType { AuthorizationCode, Implicit, ResourceOwnerPasswordCredentials, ClientCredentials }
+    public delegate void LogEventHandler(string Log);
+
     /// <summary>
     /// Settings must be assigned before Initialize, and its setter is protected. Authorize shows
     /// the browser dialog, and Authenticate reuses a stored refresh token.

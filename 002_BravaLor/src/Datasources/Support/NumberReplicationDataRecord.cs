@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BravaLor.Datasources.BridelixComDll;
+using Newtonsoft.Json;
 
 namespace BravaLor.Datasources.Support
 {
@@ -60,6 +61,26 @@ namespace BravaLor.Datasources.Support
                 temp.Add(item.Value);
             }
             return BridelixSupport.listToCommaText(temp); 
+        }
+
+        /// <summary>
+        /// One JSON object: the five fixed fields, then the popup values by name.
+        /// </summary>
+        public string AsJSON()
+        {
+            var result = new Dictionary<string, string>
+            {
+                { "PhoneNumber", PhoneNumber },
+                { "PhoneLabel", PhoneLabel },
+                { "Identifier", Identifier },
+                { "DisplayName", DisplayName },
+                { "Type", Type }
+            };
+            foreach (PopUpItem item in PopUpItems)
+            {
+                result[item.Name] = item.Value;
+            }
+            return JsonConvert.SerializeObject(result);
         }
     }
 }

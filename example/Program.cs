@@ -1,0 +1,24 @@
+// The hosts' part, and no more: each command loads a datasource as its host would and prints what
+// the host would get. With BACKEND_STUB set to the stub server's address, https calls reach the stub.
+using System;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var stub = Environment.GetEnvironmentVariable("BACKEND_STUB");
+            if (!string.IsNullOrEmpty(stub))
+                StubServer.HttpsRouting.Install(stub);
+
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "oauth2": return OAuth2Command.Run(args);
+                default:
+                    Console.Error.WriteLine("usage: Example oauth2 <baseUri> <tokenEndPoint> <clientId> <secret> <code>");
+                    return 2;
+            }
+        }
+    }
+}

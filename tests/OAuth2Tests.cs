@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using BravaLor.Api.OAuth2;
+using BravaLor.Api.OAuth2.Authentication;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection("stub")]
+    public class OAuth2Tests
+    {
+        private readonly StubFixture stub;
+
+        public OAuth2Tests(StubFixture stub) { this.stub = stub; }
+
+        private static Settings ExampleSettings(string secret = "example-secret") => new Settings(
+            new ServerAuthenticationSettings("https://oauth2.example", "https://localhost/redirect", "/token", "", ""),
+            new ClientAuthenticationSettings("example-client", "", secret));
+
+        private class ExampleClient : OAuth2Client
+        {
+            public ExampleClient(Settings settings) { Settings = settings; Initialize(); }
+            public Process CurrentProcess => Process;
+        }
+
+        private static AuthenticatedEventArgs Await(Action<EventHandler<AuthenticatedEventArgs>> subscribe, Action start)
+        {
+            AuthenticatedEventArgs result = null;
+            var done = new ManualResetEventSlim();
+            subscribe((sender, e) => { result = e; done.Set(); });
+            start();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "Authenticated was not raised");
+            return result;
+        }
+
+        [Fact]
+        public void ExchangedCodeCarriesRefreshTokenAndAuthenticateRefreshes()
+        {
+            var client = new ExampleClient(ExampleSettings());
+            var first = Await(h => client.Authenticated += h, () => client.Authorize("example-code"));
+            Assert.False(string.IsNullOrEmpty(first.RefreshToken));
+            Assert.True(client.HasAuthenticated);
+
+            var second = new ExampleClient(ExampleSettings());
+            var refreshed = Await(h => second.Authenticated += h, () => second.Authenticate(first.RefreshToken));
+            Assert.False(string.IsNullOrEmpty(refreshed.RefreshToken));
+            Assert.NotEqual(first.RefreshToken, refreshed.RefreshToken);
+        }
+
+        [Fact]
+        public void RefusedRefreshRaisesNullAndKeepsPreviousResult()
+        {
+            var client = new ExampleClient(ExampleSettings());
+            var first = Await(h => client.Authenticated += h, () => client.Authorize("example-code"));
+            var previous = client.CurrentProcess.AuthenticationResult;
+
+            var refused = Await(h => client.Authenticated += h, () => client.Authenticate("spent-" + first.RefreshToken));
+            Assert.Null(refused);
+            Assert.Same(previous, client.CurrentProcess.AuthenticationResult);
+        }
+
+        [Fact]
+        public void QueuedCallersAreAnsweredWithTheNewToken()
+        {
+            var process = new Process(ExampleSettings());
+            var answers = new List<string>();
+            var done = new CountdownEvent(2);
+            process.GetAccessCode(token => { answers.Add(token); done.Signal(); });
+            process.GetAccessCode(token => { answers.Add(token); done.Signal(); });
+            Assert.Empty(answers);
+
+            process.AuthorizationCode = "example-code";
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { process.AuthenticationResult.access_token, process.AuthenticationResult.access_token }, answers);
+        }
+
+        [Fact]
+        public void MessagingUtilsEscapesRfc3986Characters()
+        {
+            Assert.Equal("a%20b%21%2A%27%28%29", MessagingUtils.EscapeUriDataStringRfc3986("a b!*'()"));
+            Assert.Equal("code=x%2Fy&state=%28s%29", MessagingUtils.CreateQueryString(new Dictionary<string, string> { { "code", "x/y" }, { "state", "(s)" } }));
+        }
+    }
+}
