@@ -15,8 +15,10 @@ namespace Example
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "oauth2": return OAuth2Command.Run(args);
+                case "com": return ComCommand.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Example oauth2 <baseUri> <tokenEndPoint> <clientId> <secret> <code>");
+                    Console.Error.WriteLine("       Example com <ProgId> \"<settings>\" test | preview <count> | export <file>");
                     return 2;
             }
         }
