@@ -1,0 +1,45 @@
+namespace BravaLor.Datasource2
+{
+    /// <summary>
+    /// How the host treats a field's values. One member a meaning; names whose meaning is unclear
+    /// are members of their own.
+    /// </summary>
+    public enum TDatasourceFieldTypeEnum
+    {
+        String,
+        Text,
+        Integer,
+        Number,
+        Phone,
+        EmailAddress,
+        URL,
+        Description,
+        ProductDescription,
+        StringEqual,
+        StringIncrement,
+        Autocomplete,
+        FieldTypeHtml,
+        dsftIdentifier,
+        dsftDisplayName,
+        dsftOrganization,
+        dsftAddress,
+        dsftCity,
+        dsftCountry,
+        dsftStandard
+    }
+
+    public enum TDatasourceLogLevelEnum
+    {
+        Trace,
+        Debug,
+        Detail,
+        Info,
+        Warning,
+        Error
+    }
+
+    public enum TDatasourceStatusEnum
+    {
+        Import
+    }
+}
