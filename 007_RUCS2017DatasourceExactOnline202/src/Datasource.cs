@@ -340,9 +340,9 @@ namespace RUCS2017DatasourceExactOnline2022
         protected override void CreateDatasourceFields()
         {
             // Datasource fields which are unchanged when source-presets are used.
-            base.AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.TelephoneNumber, Disabled = false });
+            base.AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.Phone, Disabled = false });
             base.AddDatasourceField(new TDatasourceField() { Identifier = "Name", FieldLabel = "Name", FieldType = TDatasourceFieldTypeEnum.String, Disabled = false });
-            base.AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.OrganizationKeyID, Disabled = false });
+            base.AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.dsftOrganization, Disabled = false });
             base.AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.EmailAddress, Disabled = false });
             base.AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.String, Disabled = false });
             base.AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.String, Disabled = false });
@@ -603,6 +603,13 @@ namespace RUCS2017DatasourceExactOnline2022
                 return true;
             }
             return false;
+        }
+        /// <summary>
+        /// The repeat after a 401 carries the refreshed access token.
+        /// </summary>
+        protected override void PerformHttpRequestPrepareRepeat(HttpWebRequest aRequest)
+        {
+            aRequest.Headers["Authorization"] = "Bearer " + mAccessToken;
         }
         /// <summary>
         /// Leaves the ref values unchanged when the key or a value is missing. A read or decryption

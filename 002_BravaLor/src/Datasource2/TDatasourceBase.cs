@@ -30,7 +30,7 @@ namespace BravaLor.Datasource2
     /// </list>
     /// A datasource overrides InitializeDatasource (calling base first), CreateDatasourceFields (with
     /// AddDatasourceField) and AddDatasourceRows; optionally ValidateGetDataRequest, GetTotal,
-    /// DatasourceGetInfo, DatasourceCaption and PerformHttpRequestBeforeRepeat. It reports through
+    /// DatasourceGetInfo, DatasourceCaption, PerformHttpRequestBeforeRepeat and PerformHttpRequestPrepareRepeat. It reports through
     /// FireLogEvent, FireProgressInfoEvent and Failed, and may send requests through PerformHttpRequest.
     /// </summary>
     public abstract class TDatasourceBase
@@ -156,7 +156,7 @@ namespace BravaLor.Datasource2
         /// or it is any HTTP error and aRepeatOnHttpError, or no answer came and aRepeatOnNoResponse;
         /// and only when PerformHttpRequestBeforeRepeat then says true. The repeat sends a fresh copy
         /// of the request (url, method, headers, timeout; a body written to the request is not
-        /// copied).
+        /// copied), given to PerformHttpRequestPrepareRepeat first.
         /// </summary>
         protected bool PerformHttpRequest(HttpWebRequest aRequest, HttpStatusCode[] aRepeatStatusCodes, bool aRepeatOnHttpError, bool aRepeatOnNoResponse, int[] aRepeatDelays,
             ref WebExceptionStatus aResponseStatus, ref HttpStatusCode? aResponseCode, ref string aResponseBody)
@@ -207,6 +207,7 @@ namespace BravaLor.Datasource2
                     return false;
                 }
                 lRequest = CopyHttpRequest(lRequest);
+                PerformHttpRequestPrepareRepeat(lRequest);
             }
         }
 
@@ -217,6 +218,14 @@ namespace BravaLor.Datasource2
         protected virtual bool PerformHttpRequestBeforeRepeat(WebExceptionStatus aResponseStatus, HttpStatusCode? aResponseCode, string aResponseBody)
         {
             return true;
+        }
+
+        /// <summary>
+        /// Given the fresh copy before it is sent as the repeat, so the datasource can put in what
+        /// PerformHttpRequestBeforeRepeat changed (e.g. a refreshed token in a header).
+        /// </summary>
+        protected virtual void PerformHttpRequestPrepareRepeat(HttpWebRequest aRequest)
+        {
         }
 
         private static string ReadResponseBody(HttpWebResponse aResponse)
