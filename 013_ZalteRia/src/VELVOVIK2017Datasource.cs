@@ -204,7 +204,7 @@ namespace ZalteRia
                     // below. A page that keeps failing leaves mContactsDone false and mContactPage
                     // unchanged, so the loop would request the same page again.
                     AddDatasourceRowsContacts(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.dssScanningCustomers, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
                 }
             }
             catch (Exception e)
@@ -212,7 +212,7 @@ namespace ZalteRia
                 // The message is rebuilt without the stack trace and rethrown as a plain
                 // Exception, which drops the original exception type.
                 string msg = "Error querying contact: " + e.Message + ". " + ((e.InnerException != null) ? e.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, msg);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, msg);
                 throw new Exception(msg);
             }
 
@@ -228,13 +228,13 @@ namespace ZalteRia
                 while ((aList.Count < aRequestSize) && (!mLeadsDone))
                 {
                     AddDatasourceRowsLeads(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.dssScanningCustomers, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
                 }
             }
             catch (Exception e)
             {
                 string msg = "Error querying lead: " + e.Message + ". " + ((e.InnerException != null) ? e.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, msg);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, msg);
                 throw new Exception(msg);
             }
 
@@ -249,13 +249,13 @@ namespace ZalteRia
                 while ((aList.Count < aRequestSize) && (!mAccountsDone))
                 {
                     AddDatasourceRowsAccounts(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.dssScanningCustomers, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
                 }
             }
             catch (Exception e)
             {
                 string msg = "Error querying account: " + e.Message + ". " + ((e.InnerException != null) ? e.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, msg);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, msg);
                 throw new Exception(msg);
             }
 
@@ -409,7 +409,7 @@ namespace ZalteRia
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, $"Error reading contact. {e.Message}");
+                FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading contact. {e.Message}");
             }
         }
 
@@ -535,7 +535,7 @@ namespace ZalteRia
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, $"Error reading lead. {e.Message}");
+                FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading lead. {e.Message}");
             }
         }
 
@@ -663,7 +663,7 @@ namespace ZalteRia
             }
             catch (Exception e)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dslError, $"Error reading account. {e.Message}");
+                FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading account. {e.Message}");
             }
         }
 
@@ -696,7 +696,7 @@ namespace ZalteRia
             {
                 Identifier = "Phone",
                 FieldLabel = "WorkPhone",
-                FieldType = TDatasourceFieldTypeEnum.dsftPhoneNumber,
+                FieldType = TDatasourceFieldTypeEnum.Phone,
                 Disabled = false,
             });
 
@@ -704,7 +704,7 @@ namespace ZalteRia
             {
                 Identifier = "MobilePhone",
                 FieldLabel = "MobilePhone",
-                FieldType = TDatasourceFieldTypeEnum.dsftPhoneNumber,
+                FieldType = TDatasourceFieldTypeEnum.Phone,
                 Disabled = false,
             });
 
@@ -712,7 +712,7 @@ namespace ZalteRia
             {
                 Identifier = "HomePhone",
                 FieldLabel = "HomePhone",
-                FieldType = TDatasourceFieldTypeEnum.dsftPhoneNumber,
+                FieldType = TDatasourceFieldTypeEnum.Phone,
                 Disabled = false,
             });
 
@@ -720,7 +720,7 @@ namespace ZalteRia
             {
                 Identifier = "OtherPhone",
                 FieldLabel = "OtherPhone",
-                FieldType = TDatasourceFieldTypeEnum.dsftPhoneNumber,
+                FieldType = TDatasourceFieldTypeEnum.Phone,
                 Disabled = false,
             });
 
@@ -728,7 +728,7 @@ namespace ZalteRia
             {
                 Identifier = "PopUpUri",
                 FieldLabel = "PopUpUri",
-                FieldType = TDatasourceFieldTypeEnum.dsftPopUpUri,
+                FieldType = TDatasourceFieldTypeEnum.URL,
                 Disabled = false,
             });
 
@@ -744,7 +744,7 @@ namespace ZalteRia
             {
                 Identifier = "Email",
                 FieldLabel = "Email",
-                FieldType = TDatasourceFieldTypeEnum.dsftEmail,
+                FieldType = TDatasourceFieldTypeEnum.EmailAddress,
                 Disabled = false,
             });
 
@@ -752,7 +752,7 @@ namespace ZalteRia
             {
                 Identifier = "SecondaryEmail",
                 FieldLabel = "SecondaryEmail",
-                FieldType = TDatasourceFieldTypeEnum.dsftEmail,
+                FieldType = TDatasourceFieldTypeEnum.EmailAddress,
                 Disabled = false,
             });
 
@@ -943,7 +943,7 @@ namespace ZalteRia
         /// </summary>
         protected override object DatasourceGetInfo(string aInfo)
         {
-            FireLogEvent(TDatasourceLogLevelEnum.dslTrace, $"DatasourceGetInfo (Info={aInfo})");
+            FireLogEvent(TDatasourceLogLevelEnum.Trace, $"DatasourceGetInfo (Info={aInfo})");
 
             if (aInfo == "ActiveSettings")
             {
