@@ -413,7 +413,7 @@ namespace EvbeTo
             // fill.
             AddDatasourceField(new TDatasourceField
             {
-                Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Url
+                Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.URL
             });
 
             AddDatasourceField(new TDatasourceField
