@@ -635,9 +635,12 @@ namespace EvbeTo
 
                     try
                     {
-                        // The refresh posts to aUrl itself, the data url, not to the oauth2 token
-                        // endpoint. The response from that post is returned as the data response.
-                        response = GetNewAccessToken(aUrl);
+                        // The refresh posts to the oauth2 token endpoint; its response, already read
+                        // for the tokens, is closed, and the data call is made again with the new token.
+                        GetNewAccessToken(_url + "rest/v11/oauth2/token")?.Dispose();
+                        request = (HttpWebRequest)WebRequest.Create(aUrl);
+                        request.Headers.Add("OAuth-Token:" + _accesstoken);
+                        response = request.GetResponse();
                     }
                     catch
                     {
