@@ -1,7 +1,7 @@
 namespace BravaLor.Datasources.Salesforce.RUS2015
 {
     using BravaLor.Datasources.RUS2015;
-    using BravaLor.Datasources.RUS2015.Exceptions;
+    using BravaLor.Datasources.Exceptions;
     using BravaLor.Datasources.RUS2015.Support;
     using BravaLor.Datasources.Salesforce.SalesforcePartnerReferenceV37;
     using Newtonsoft.Json;
@@ -11,6 +11,7 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
     using System.Net;
     using System.Text.RegularExpressions;
     using System.Web.Services.Protocols;
+    using DatasourceLogLevel = BravaLor.Datasources.Support.LogLevel;
 
     /// <summary>
     /// Base for Salesforce datasource
@@ -142,9 +143,9 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
                 // the datasource as not logged in.
                 _service = null;
                 fireLog(DatasourceLogLevel.Error, $"SoapException message:{e.Message}");
-                // SOAP faults become AuthenticationFailedException with the fault message; other
+                // SOAP faults become DatasourceNotAuthorizedException with the fault message; other
                 // exceptions are logged and rethrown unchanged.
-                throw new AuthenticationFailedException(string.Format("Failed to login, SOAP message: \"{0}\"", e.Message));
+                throw new DatasourceNotAuthorizedException(string.Format("Failed to login, SOAP message: \"{0}\"", e.Message));
             }
             catch (Exception e)
             {

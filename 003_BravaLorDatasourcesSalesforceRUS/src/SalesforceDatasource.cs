@@ -1,8 +1,8 @@
 namespace BravaLor.Datasources.Salesforce.RUS2015
 {
     using BravaLor.Datasources.RUS2015;
-    using BravaLor.Datasources.RUS2015.Exceptions;
-    using BravaLor.Datasources.RUS2015.Interface;
+    using BravaLor.Datasources.Exceptions;
+    using BravaLor.Datasources.Interface;
     using BravaLor.Datasources.RUS2015.Support;
     using BravaLor.Datasources.Salesforce.SalesforcePartnerReferenceV37;
     using Newtonsoft.Json;
