@@ -16,7 +16,7 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
     /// <summary>
     /// Base for Salesforce datasource
     /// </summary>
-    public abstract class SalesforceDatasourceBase : DatasourceBase
+    public abstract partial class SalesforceDatasourceBase : DatasourceBase
     {
         private SforceService _service;
         public string _sObjectName;
@@ -27,6 +27,10 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
         private Boolean _finishedDownloading;
         private Boolean _finishedReadingEndpoint;
         private int _progress = 0;
+
+        protected SalesforceDatasourceBase() { }
+
+        protected SalesforceDatasourceBase(string JsonSettings) : base(JsonSettings) { }
 
         /// <summary>
         /// Returns true if datasource finished reading the endpoint (not last portion of data)

@@ -13,6 +13,19 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
         private List<Dictionary<string, string>> _salesforceData = new List<Dictionary<string, string>>();
         private SalesforceSettings _settings;
 
+        public SalesforceDatasource() { }
+
+        /// <summary>
+        /// For the COM classes: reads the phone numbers of Contact, Account and Lead, one endpoint
+        /// each, signing in with the given settings.
+        /// </summary>
+        public SalesforceDatasource(string JsonSettings) : base(JsonSettings)
+        {
+            _settings = JsonConvert.DeserializeObject<SalesforceSettings>(JsonSettings);
+            foreach (string sObjectName in new[] { "Contact", "Account", "Lead" })
+                Endpoints.Add(new SalesforceObjectEndpoint(this, _settings, sObjectName));
+        }
+
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {
             SalesforceGetInfoRequest getInfo = JsonConvert.DeserializeObject<SalesforceGetInfoRequest>(JsonDatasourceGetInfoRequest);

@@ -12,5 +12,10 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
         /// Used both for field creation and for the query; it must name a queryable object.
         /// </summary>
         public string SObjectName { get; set; } //Salesforce object name to read records from
+
+        /// <summary>
+        /// "2015" makes the COM class SalesforceApi read through SalesforceDatasource.
+        /// </summary>
+        public string Version { get; set; }
     }
 }

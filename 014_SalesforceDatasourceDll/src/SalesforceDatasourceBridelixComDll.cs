@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using BravaLor.Datasources.Salesforce;
+using BravaLor.Datasources.Salesforce.RUS2015;
 using BravaLor.Datasources.Exceptions;
 using BravaLor.Datasources.BridelixComDll;
 using Newtonsoft.Json;
