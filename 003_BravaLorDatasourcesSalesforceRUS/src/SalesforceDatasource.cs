@@ -1,8 +1,8 @@
 namespace BravaLor.Datasources.Salesforce.RUS2015
 {
     using BravaLor.Datasources.RUS2015;
-    using BravaLor.Datasources.RUS2015.Exceptions;
-    using BravaLor.Datasources.RUS2015.Interface;
+    using BravaLor.Datasources.Exceptions;
+    using BravaLor.Datasources.Interface;
     using BravaLor.Datasources.RUS2015.Support;
     using BravaLor.Datasources.Salesforce.SalesforcePartnerReferenceV37;
     using Newtonsoft.Json;
@@ -12,6 +12,19 @@ namespace BravaLor.Datasources.Salesforce.RUS2015
     {
         private List<Dictionary<string, string>> _salesforceData = new List<Dictionary<string, string>>();
         private SalesforceSettings _settings;
+
+        public SalesforceDatasource() { }
+
+        /// <summary>
+        /// For the COM classes: reads the phone numbers of Contact, Account and Lead, one endpoint
+        /// each, signing in with the given settings.
+        /// </summary>
+        public SalesforceDatasource(string JsonSettings) : base(JsonSettings)
+        {
+            _settings = JsonConvert.DeserializeObject<SalesforceSettings>(JsonSettings);
+            foreach (string sObjectName in new[] { "Contact", "Account", "Lead" })
+                Endpoints.Add(new SalesforceObjectEndpoint(this, _settings, sObjectName));
+        }
 
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {
