@@ -24,9 +24,9 @@ namespace RUCS2017DatasourceArchieLIVE
             AddDatasourceField(new TDatasourceField() { Identifier = "ID", FieldLabel = "ID", FieldType = TDatasourceFieldTypeEnum.StringEqual, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.Description, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.ProductDescription, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.Email, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.EmailAddress, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "Phonenumber", FieldLabel = "Phonenumber", FieldType = TDatasourceFieldTypeEnum.StringIncrement, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.Uri, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.URL, Disabled = false });
         }
 
         protected void GetToken()

@@ -133,7 +133,7 @@ namespace RUCS2017DatasourceInfolinq
             {
                 Identifier = "Identifier",
                 FieldLabel = "Identifier",
-                FieldType = TDatasourceFieldTypeEnum.FieldTypeString
+                FieldType = TDatasourceFieldTypeEnum.String
             });
 
             //Contact name.
@@ -143,12 +143,12 @@ namespace RUCS2017DatasourceInfolinq
                 FieldLabel = "DisplayName",
                 FieldType = TDatasourceFieldTypeEnum.FieldTypeHtml
             });
-            //PhoneNumber - using FieldType of 'FieldTypePhoneNumber'.
+            //PhoneNumber - using FieldType of 'Phone'.
             AddDatasourceField(new TDatasourceField
             {
                 Identifier = "PhoneNumber",
                 FieldLabel = "PhoneNumber",
-                FieldType = TDatasourceFieldTypeEnum.FieldTypePhoneNumber
+                FieldType = TDatasourceFieldTypeEnum.Phone
             });
         }
 
