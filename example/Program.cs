@@ -16,9 +16,11 @@ namespace Example
             {
                 case "oauth2": return OAuth2Command.Run(args);
                 case "com": return ComCommand.Run(args);
+                case "rucs": return RucsCommand.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Example oauth2 <baseUri> <tokenEndPoint> <clientId> <secret> <code>");
                     Console.Error.WriteLine("       Example com <ProgId> \"<settings>\" test | preview <count> | export <file>");
+                    Console.Error.WriteLine("       Example rucs <TypeName> <settings JSON or file> [integration id] | info <key> [integration id]");
                     return 2;
             }
         }

@@ -48,12 +48,14 @@ namespace BackEnd.Tests
                 return Repeat;
             }
 
-            public bool Perform(string aUrl, HttpStatusCode[] aCodes, bool aAnyError, bool aNoResponse, int[] aDelays, out HttpStatusCode? aCode, out string aBody)
+            public bool Perform(string aUrl, HttpStatusCode[] aCodes, bool aAnyError, bool aNoResponse, int[] aDelays, out HttpStatusCode? aCode, out string aBody, string aXCode = null)
             {
                 var status = WebExceptionStatus.Pending;
                 aCode = null;
                 aBody = null;
-                return PerformHttpRequest((HttpWebRequest)WebRequest.Create(aUrl), aCodes, aAnyError, aNoResponse, aDelays, ref status, ref aCode, ref aBody);
+                var request = (HttpWebRequest)WebRequest.Create(aUrl);
+                if (aXCode != null) request.Headers.Add("X-Code", aXCode);
+                return PerformHttpRequest(request, aCodes, aAnyError, aNoResponse, aDelays, ref status, ref aCode, ref aBody);
             }
         }
 
@@ -111,6 +113,14 @@ namespace BackEnd.Tests
             Assert.Equal(0, datasource.BeforeRepeatCalls);
             datasource.Perform(closed, new HttpStatusCode[] { }, false, true, new[] { 1 }, out code, out body);
             Assert.Equal(1, datasource.BeforeRepeatCalls);
+
+            // A 2xx is true with its body; the repeated copy still carries the headers (401 for the
+            // missing token, not 403 for a missing X-Code).
+            Assert.True(datasource.Perform("https://infolinq.nl/api/token", null, false, false, null, out code, out body, "demo-xcode"));
+            Assert.Contains("token", body);
+            Assert.False(datasource.Perform("https://infolinq.nl/api", new[] { HttpStatusCode.Unauthorized }, false, false, new[] { 1 }, out code, out body, "demo-xcode"));
+            Assert.Equal(2, datasource.BeforeRepeatCalls);
+            Assert.Equal(HttpStatusCode.Unauthorized, code);
         }
     }
 }
