@@ -122,7 +122,7 @@ namespace RUCS2017DatasourcePipeDrive
                     if (previousTotal == null || previousTotal + 100 <= mPersonStart || mPersonStart >= mPersons.Count)
                     {
                         previousTotal = mPersonStart;
-                        FireProgressInfoEvent(TDatasourceStatusEnum.dssLoadData, mPersonsFound + mUsersFound, aTotal);
+                        FireProgressInfoEvent(TDatasourceStatusEnum.Import, mPersonsFound + mUsersFound, aTotal);
                     }
                 }
             }
@@ -131,7 +131,7 @@ namespace RUCS2017DatasourcePipeDrive
                 // The inner message is appended because the rethrown exception does not carry the
                 // original as its inner exception.
                 String error = "Error querying person: " + ex.Message + ". " + (ex.InnerException != null ? ex.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dsllError, error);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, error);
                 throw new Exception(error);
             }
 
@@ -145,13 +145,13 @@ namespace RUCS2017DatasourcePipeDrive
                 {
                     //add users
                     this.AddDatasourceRowsUsers(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.dssLoadData, mPersonsFound + mUsersFound, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mPersonsFound + mUsersFound, aTotal);
                 }
             }
             catch (Exception ex)
             {
                 String error = "Error querying user: " + ex.Message + ". " + (ex.InnerException != null ? ex.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dsllError, error);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, error);
                 throw new Exception(error);
             }
             // aIndex becomes the total row count from both sources so far, not a position within
@@ -279,7 +279,7 @@ namespace RUCS2017DatasourcePipeDrive
                                 }
                                 catch (Exception ex1)
                                 {
-                                    FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading user. " + ex1.Message);
+                                    FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading user. " + ex1.Message);
                                 }
                             }
                         }
@@ -296,16 +296,16 @@ namespace RUCS2017DatasourcePipeDrive
         /// </summary>
         protected override void CreateDatasourceFields()
         {
-            AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.dsftPhone, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.dsftName, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.Phone, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.dsftDisplayName, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.dsftOrganization, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.dsftEmail, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.EmailAddress, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.dsftAddress, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.dsftCity, Disabled = false });
             AddDatasourceField(new TDatasourceField() { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.dsftCountry, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.dsftPopUpUri, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "LastDealPopUpUri", FieldLabel = "LastDealPopUpUri", FieldType = TDatasourceFieldTypeEnum.dsftPopUpUri, Disabled = false });
-            AddDatasourceField(new TDatasourceField() { Identifier = "LastLeadPopUpUri", FieldLabel = "LastLeadPopUpUri", FieldType = TDatasourceFieldTypeEnum.dsftPopUpUri, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.URL, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "LastDealPopUpUri", FieldLabel = "LastDealPopUpUri", FieldType = TDatasourceFieldTypeEnum.URL, Disabled = false });
+            AddDatasourceField(new TDatasourceField() { Identifier = "LastLeadPopUpUri", FieldLabel = "LastLeadPopUpUri", FieldType = TDatasourceFieldTypeEnum.URL, Disabled = false });
         }
 
         protected override void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
@@ -350,7 +350,7 @@ namespace RUCS2017DatasourcePipeDrive
             catch(Exception ex)
             {
                 String error = "Error preloading: " + ex.Message + ". " + (ex.InnerException != null ? ex.InnerException.Message : "");
-                FireLogEvent(TDatasourceLogLevelEnum.dsllError, error);
+                FireLogEvent(TDatasourceLogLevelEnum.Error, error);
                 throw new Exception(error);
             }
         }
@@ -359,10 +359,10 @@ namespace RUCS2017DatasourcePipeDrive
         {
             int startfrom = 0;
             int personcnt = 0;
-            FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadPersons start");
+            FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadPersons start");
             while (true)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadPersons startfrom=" + startfrom);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadPersons startfrom=" + startfrom);
                 HttpWebRequest httprequest = (HttpWebRequest)WebRequest.Create(mDomain + "/v1/persons?start=" + startfrom + "&limit=10000&api_token=" + mSettings.ApiToken);
                 httprequest.Accept = "application/json";
                 httprequest.Method = "GET";
@@ -395,7 +395,7 @@ namespace RUCS2017DatasourcePipeDrive
                                         }
                                         catch (Exception ex1)
                                         {
-                                            FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading person. " + ex1.Message);
+                                            FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading person. " + ex1.Message);
                                         }
                                     }
                                     // The offset moves by the requested page size. The loop ends
@@ -406,7 +406,7 @@ namespace RUCS2017DatasourcePipeDrive
                                 }
                                 else
                                 {
-                                    FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadPersons done. " + personcnt + " items found");
+                                    FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadPersons done. " + personcnt + " items found");
                                     return;
                                 }
                             }
@@ -417,7 +417,7 @@ namespace RUCS2017DatasourcePipeDrive
                 {
                     // A failure stops this preload, sets Failed, and returns without throwing.
                     // Rows already gathered stay in use, so a partial load is possible.
-                    FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading persons. " + ex.Message);
+                    FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading persons. " + ex.Message);
                     Failed = true;
                     return;
                 }
@@ -428,10 +428,10 @@ namespace RUCS2017DatasourcePipeDrive
         {
             int startfrom = 0;
             int dealcnt = 0;
-            FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadDeals start");
+            FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadDeals start");
             while (true)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadDeals startfrom=" + startfrom);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadDeals startfrom=" + startfrom);
                 HttpWebRequest httprequest = (HttpWebRequest)WebRequest.Create(mDomain + "/v1/deals?start=" + startfrom + "&limit=10000&api_token=" + mSettings.ApiToken);
                 httprequest.Accept = "application/json";
                 httprequest.Method = "GET";
@@ -472,14 +472,14 @@ namespace RUCS2017DatasourcePipeDrive
                                         }
                                         catch (Exception ex1)
                                         {
-                                            FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading deal. " + ex1.Message);
+                                            FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading deal. " + ex1.Message);
                                         }
                                     }
                                     startfrom += 10000;
                                 }
                                 else
                                 {
-                                    FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadDeals done. " + dealcnt + " items found");
+                                    FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadDeals done. " + dealcnt + " items found");
                                     return;
                                 }
                             }
@@ -488,7 +488,7 @@ namespace RUCS2017DatasourcePipeDrive
                 }
                 catch (Exception ex)
                 {
-                    FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading deals. " + ex.Message);
+                    FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading deals. " + ex.Message);
                     Failed = true;
                     return;
                 }
@@ -499,10 +499,10 @@ namespace RUCS2017DatasourcePipeDrive
         {
             int startfrom = 0;
             int leadcnt = 0;
-            FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadLeads start");
+            FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadLeads start");
             while (true)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadLeads startfrom=" + startfrom);
+                FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadLeads startfrom=" + startfrom);
                 // Leads are paged 1000 at a time, and the offset below has to step by the same
                 // amount.
                 HttpWebRequest httprequest = (HttpWebRequest)WebRequest.Create(mDomain + "/v1/leads?start=" + startfrom + "&limit=1000&api_token=" + mSettings.ApiToken);
@@ -542,7 +542,7 @@ namespace RUCS2017DatasourcePipeDrive
                                         }
                                         catch (Exception ex1)
                                         {
-                                            FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading lead. " + ex1.Message);
+                                            FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading lead. " + ex1.Message);
                                         }
                                     }
                                     // Must equal the limit in the request, or leads will be
@@ -551,7 +551,7 @@ namespace RUCS2017DatasourcePipeDrive
                                 }
                                 else
                                 {
-                                    FireLogEvent(TDatasourceLogLevelEnum.dsllDebug, "PreloadLeads done. " + leadcnt + " items found");
+                                    FireLogEvent(TDatasourceLogLevelEnum.Debug, "PreloadLeads done. " + leadcnt + " items found");
                                     return;
                                 }
                             }
@@ -560,7 +560,7 @@ namespace RUCS2017DatasourcePipeDrive
                 }
                 catch (Exception ex)
                 {
-                    FireLogEvent(TDatasourceLogLevelEnum.dsllError, "Error reading leads. " + ex.Message);
+                    FireLogEvent(TDatasourceLogLevelEnum.Error, "Error reading leads. " + ex.Message);
                     Failed = true;
                     return;
                 }
