@@ -54,7 +54,7 @@ namespace RUCS2017DatasourceTribeCRM
                 while ((aList.Count < aRequestSize) && !mPersonsDone)
                 {
                     this.AddDatasourceRowsPersons(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.StatusItem, mPersonsIndex + mOrganizationsIndex, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mPersonsIndex + mOrganizationsIndex, aTotal);
                     // This message says "Companies" although it reports the Persons count.
                     if (mPersonsDone)
                         FireLogEvent(TDatasourceLogLevelEnum.Detail, "Companies query finished with " + mPersonsIndex.ToString() + " items");
@@ -74,7 +74,7 @@ namespace RUCS2017DatasourceTribeCRM
                 while ((aList.Count < aRequestSize) && !mOrganizationsDone)
                 {
                     this.AddDatasourceRowsOrganizations(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.StatusItem, mPersonsIndex + mOrganizationsIndex, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mPersonsIndex + mOrganizationsIndex, aTotal);
                     // This message says "Contacts" although it reports the Organizations count.
                     if (mOrganizationsDone)
                         FireLogEvent(TDatasourceLogLevelEnum.Detail, "Contacts query finished with " + mOrganizationsIndex.ToString() + " items");
@@ -118,7 +118,7 @@ namespace RUCS2017DatasourceTribeCRM
             string aResponseBody = null;
             // An empty list of accepted status codes and the retry delays of 1 s and 30 s are
             // passed on to the base class; a false result means every attempt failed.
-            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 1000, 30000 }, out aStatus, out aResponseCode, out aResponseBody))
+            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 1000, 30000 }, ref aStatus, ref aResponseCode, ref aResponseBody))
             {
                 JObject jsonResult = JObject.Parse(aResponseBody);
                 JArray value = (JArray)jsonResult["value"];
@@ -201,7 +201,7 @@ namespace RUCS2017DatasourceTribeCRM
             WebExceptionStatus aStatus = WebExceptionStatus.Pending;
             HttpStatusCode? aResponseCode = null;
             string aResponseBody = null;
-            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 1000, 30000 }, out aStatus, out aResponseCode, out aResponseBody))
+            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 1000, 30000 }, ref aStatus, ref aResponseCode, ref aResponseBody))
             {
                 JObject jsonResult = JObject.Parse(aResponseBody);
                 JArray value = (JArray)jsonResult["value"];
@@ -255,7 +255,7 @@ namespace RUCS2017DatasourceTribeCRM
             {
                 Identifier = "Phone",
                 FieldLabel = "Phone",
-                FieldType = TDatasourceFieldTypeEnum.PhoneNumber,
+                FieldType = TDatasourceFieldTypeEnum.Phone,
                 Disabled = false
             });
 
@@ -281,7 +281,7 @@ namespace RUCS2017DatasourceTribeCRM
             {
                 Identifier = "PopUpUri",
                 FieldLabel = "PopUpUri",
-                FieldType = TDatasourceFieldTypeEnum.Uri,
+                FieldType = TDatasourceFieldTypeEnum.URL,
                 Disabled = false
             });
         }
@@ -341,7 +341,7 @@ namespace RUCS2017DatasourceTribeCRM
             HttpStatusCode? aResponseCode = null;
             string aResponseBody = null;
             // Only a single retry, after 5 s, is allowed for the token call.
-            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 5000 }, out aStatus, out aResponseCode, out aResponseBody))
+            if (PerformHttpRequest(httpWebRequest, new HttpStatusCode[] { }, false, true, new int[] { 5000 }, ref aStatus, ref aResponseCode, ref aResponseBody))
             {
                 // Read result
                 JObject jsonResult = JObject.Parse(aResponseBody);
