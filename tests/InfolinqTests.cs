@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using BravaLor.Datasource2;
@@ -33,9 +34,8 @@ namespace BackEnd.Tests
             Assert.Contains("Error Http Status Code: Unauthorized", log);
             Assert.False(datasource.Failed);
 
-            var unknown = Initialized("other-xcode", log);
-            Assert.Empty(unknown.GetData(new TDatasourceDataRequest()));
-            Assert.True(unknown.Failed);
+            // The sign-in sends the settings' X-Code, so an unknown one gets no token.
+            Assert.Equal("Unable to get accesstoken.", Assert.Throws<ArgumentException>(() => Initialized("other-xcode", log)).Message);
         }
     }
 }

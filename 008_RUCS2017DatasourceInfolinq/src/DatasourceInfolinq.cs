@@ -190,8 +190,7 @@ namespace RUCS2017DatasourceInfolinq
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://infolinq.nl/api/token");
             request.ContentType = "application/json";
             request.Method = "GET";
-            // This sends the _xcode field, not _settings.XCode, which is what data requests send.
-            request.Headers.Add("X-Code", _xcode);
+            request.Headers.Add("X-Code", _settings.XCode);
             request.Headers.Add("Origin", "application/json");
             try
             {

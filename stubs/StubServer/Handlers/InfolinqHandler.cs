@@ -30,7 +30,7 @@ namespace StubServer.Handlers
                     currentTokens[code] = NewToken();
                     return StubResponse.Json(new { token = currentTokens[code] });
                 }
-                if (!currentTokens.ContainsValue(request.Headers["X-Access-Token"] ?? ""))
+                if (!currentTokens.TryGetValue(code, out var token) || token != request.Headers["X-Access-Token"])
                     return StubResponse.Json(new { error = "Invalid or expired token" }, 401);
             }
             return StubResponse.Json(Section["contacts"]);
