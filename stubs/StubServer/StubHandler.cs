@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -88,5 +89,15 @@ namespace StubServer
 
         public static StubResponse Xml(string xml, int status = 200) =>
             new StubResponse { Status = status, Body = xml, ContentType = "text/xml; charset=utf-8" };
+
+        public static readonly XNamespace SoapEnvelope = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
+
+        /// <summary>body inside a SOAP 1.1 envelope; a Fault goes with status 500.</summary>
+        public static StubResponse Soap(XElement body, int status = 200) =>
+            Xml(new XElement(SoapEnvelope + "Envelope",
+                new XAttribute(XNamespace.Xmlns + "soap", SoapEnvelope),
+                new XAttribute(XNamespace.Xmlns + "xsi", Xsi),
+                new XElement(SoapEnvelope + "Body", body)).ToString(SaveOptions.DisableFormatting), status);
     }
 }

@@ -10,7 +10,7 @@ namespace StubServer.Handlers
 {
     public class AfasOnlineHandler : StubHandler
     {
-        private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace Soap = StubResponse.SoapEnvelope;
         private static readonly XNamespace Service = "http://environment.connectors.example/";
 
         private JObject Section => (JObject)Data["afasOnline"];
@@ -43,14 +43,11 @@ namespace StubServer.Handlers
             var result = new XElement("AfasGetConnector", rows.Skip(skip).Take(take).Select(row =>
                 new XElement(connector, ((JObject)row).Properties().Select(field => new XElement(field.Name, (string)field.Value)))));
 
-            return StubResponse.Xml(Envelope(new XElement(Service + "GetDataWithOptionsResponse",
-                new XElement(Service + "GetDataWithOptionsResult", result.ToString(SaveOptions.DisableFormatting)))));
+            return StubResponse.Soap(new XElement(Service + "GetDataWithOptionsResponse",
+                new XElement(Service + "GetDataWithOptionsResult", result.ToString(SaveOptions.DisableFormatting))));
         }
 
-        private static string Envelope(XElement body) =>
-            new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", body)).ToString();
-
         private static StubResponse Fault(string code, string message) =>
-            StubResponse.Xml(Envelope(new XElement(Soap + "Fault", new XElement("faultcode", code), new XElement("faultstring", message))), 500);
+            StubResponse.Soap(new XElement(Soap + "Fault", new XElement("faultcode", code), new XElement("faultstring", message)), 500);
     }
 }

@@ -14,7 +14,7 @@ namespace StubServer.Handlers
 {
     public class SalesforceHandler : StubHandler
     {
-        private static readonly XNamespace Env = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace Env = StubResponse.SoapEnvelope;
         private static readonly XNamespace Partner = "urn:partner.soap.sforce.com";
         private static readonly XNamespace SObject = "urn:sobject.partner.soap.sforce.com";
         private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
@@ -134,19 +134,13 @@ namespace StubServer.Handlers
                 : new XElement(SObject + field, (string)value);
 
         private static StubResponse Result(string operation, params object[] content) =>
-            Envelope(new XElement(Partner + (operation + "Response"),
+            StubResponse.Soap(new XElement(Partner + (operation + "Response"),
                 operation == "logout" ? null : new XElement(Partner + "result", content)));
 
         private static StubResponse Fault(string code, string message) =>
-            Envelope(new XElement(Env + "Fault",
+            StubResponse.Soap(new XElement(Env + "Fault",
                 new XAttribute(XNamespace.Xmlns + "sf", "urn:fault.partner.soap.sforce.com"),
                 new XElement("faultcode", "sf:" + code),
                 new XElement("faultstring", code + ": " + message)), 500);
-
-        private static StubResponse Envelope(XElement body, int status = 200) =>
-            StubResponse.Xml(new XElement(Env + "Envelope",
-                new XAttribute(XNamespace.Xmlns + "soapenv", Env),
-                new XAttribute(XNamespace.Xmlns + "xsi", Xsi),
-                new XElement(Env + "Body", body)).ToString(SaveOptions.DisableFormatting), status);
     }
 }
