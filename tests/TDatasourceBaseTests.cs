@@ -71,10 +71,8 @@ namespace BackEnd.Tests
             datasource.FailOnInit = false;
             datasource.Initialize("{}", false);
             Assert.False(datasource.Failed);
-            Assert.False(datasource.FullImport);
 
             Assert.Equal(new[] { "Id" }, datasource.GetFields().Select(f => f.Identifier));
-            Assert.Single(datasource.GetFields());
             var batches = datasource.GetData(new TDatasourceDataRequest { RequestSize = 2 }).ToList();
             Assert.Equal(new[] { 2, 2, 1 }, batches.Select(b => b.Count));
             Assert.Equal("4", batches[2][0][0]);

@@ -50,11 +50,6 @@ namespace BravaLor.Datasource2
         /// </summary>
         public bool Failed { get; protected set; }
 
-        /// <summary>
-        /// As given to the last Initialize.
-        /// </summary>
-        public bool FullImport { get; private set; }
-
         public string Caption => DatasourceCaption();
 
         public void Initialize(string aJsonDatasourceSettings, bool aFullImport = true)
@@ -99,7 +94,6 @@ namespace BravaLor.Datasource2
 
         protected virtual void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
         {
-            FullImport = aFullImport;
         }
 
         protected abstract void CreateDatasourceFields();

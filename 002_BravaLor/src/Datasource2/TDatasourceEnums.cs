@@ -1,8 +1,7 @@
 namespace BravaLor.Datasource2
 {
     /// <summary>
-    /// How the host treats a field's values. One member a meaning; names whose meaning is unclear
-    /// are members of their own.
+    /// How the host treats a field's values.
     /// </summary>
     public enum TDatasourceFieldTypeEnum
     {
