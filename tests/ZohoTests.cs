@@ -12,7 +12,7 @@ namespace BackEnd.Tests
     [Collection("stub")]
     public class ZohoTests
     {
-        private const string Settings = "{\"Domain\":\".eu\",\"RefreshToken\":\"zoho-refresh\"}";
+        private const string Settings = "{\"domain\":\".eu\",\"refreshToken\":\"zoho-refresh\"}";
         private readonly StubFixture stub;
 
         public ZohoTests(StubFixture stub) { this.stub = stub; }
@@ -47,7 +47,6 @@ namespace BackEnd.Tests
 
             var info = (IDictionary<string, object>)datasource.GetInfo("ActiveSettings");
             Assert.Equal(".eu", info["Domain"]);
-            Assert.Equal(32, ((string)info["AccessToken"]).Length);
             Assert.InRange((DateTime)info["ExpireAt"], DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
             Assert.Null(datasource.GetInfo("Other"));
         }

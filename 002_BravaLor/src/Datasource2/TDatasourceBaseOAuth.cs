@@ -1,3 +1,4 @@
+using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -5,7 +6,7 @@ namespace BravaLor.Datasource2
 {
     /// <summary>
     /// A datasource signing in with OAuth tokens. InitializeDatasource takes AccessToken and
-    /// RefreshToken from the settings JSON; when there is no access token it gets new tokens
+    /// RefreshToken from the settings JSON, ignoring case; when there is no access token it gets new tokens
     /// through GetTokens(mRefreshToken), whose answer becomes mAccessToken.
     /// </summary>
     public abstract class TDatasourceBaseOAuth : TDatasourceBase
@@ -23,8 +24,8 @@ namespace BravaLor.Datasource2
             base.InitializeDatasource(aJsonDatasourceSettings, aFullImport);
 
             JObject lSettings = JsonConvert.DeserializeObject<JObject>(aJsonDatasourceSettings);
-            mAccessToken = (string)lSettings?["AccessToken"] ?? "";
-            mRefreshToken = (string)lSettings?["RefreshToken"] ?? "";
+            mAccessToken = (string)lSettings?.GetValue("AccessToken", StringComparison.OrdinalIgnoreCase) ?? "";
+            mRefreshToken = (string)lSettings?.GetValue("RefreshToken", StringComparison.OrdinalIgnoreCase) ?? "";
             if (string.IsNullOrEmpty(mAccessToken))
             {
                 mAccessToken = GetTokens(mRefreshToken) ?? "";
