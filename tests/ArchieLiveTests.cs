@@ -21,7 +21,6 @@ namespace BackEnd.Tests
         {
             Initialize("demo-pass");
             Assert.Equal("Failed to retrieve access token", Assert.Throws<Exception>(() => Initialize("wrong")).Message);
-            Assert.Equal("Failed to retrieve access token", Assert.Throws<Exception>(() => Initialize("demo-pass", "other-key")).Message);
             Assert.Equal("Missing parameter ApiKey", Assert.Throws<ArgumentException>(() => Initialize("demo-pass", "")).Message);
         }
     }

@@ -73,6 +73,7 @@ namespace BackEnd.Tests
             process.AuthorizationCode = "example-code";
             Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { process.AuthenticationResult.access_token, process.AuthenticationResult.access_token }, answers);
+            Assert.False(string.IsNullOrEmpty(answers[0]));
         }
 
         [Fact]

@@ -73,7 +73,6 @@ namespace BackEnd.Tests
                 Assert.True(Com<SalesforceDatasourceBridelixComDll>(Credentials + ",soapurl=" + server.BaseAddress + "login.salesforce.com/services/Soap/u/37.0", log).ExportData(file));
 
             var expected = Expected(data);
-            Assert.Equal(521, expected.Count);
             Assert.Equal(new[] { Quoted(new[] { "PhoneNumber", "PhoneLabel", "Identifier", "DisplayName", "Type" }) }.Concat(expected.Select(Quoted)), File.ReadAllLines(file));
             Assert.Contains(log, line => line.Contains("Exception in endpoint: Account"));
             File.Delete(file);

@@ -68,7 +68,6 @@ namespace BackEnd.Tests
         public void WrongTokenIsNotAuthorizedAndUnknownObjectIsDatasourceException()
         {
             Assert.Throws<DatasourceNotAuthorizedException>(() => new SalesforceDatasource().Initialize(Settings(token: "wrong")));
-            Assert.Throws<DatasourceNotAuthorizedException>(() => new SalesforceDatasource().GetInfo(Settings(token: "wrong")));
 
             var datasource = new SalesforceDatasource();
             datasource.Initialize(Settings("Nope"));

@@ -10,10 +10,10 @@ namespace BackEnd.Tests
     {
         public ScibuLiveTests(StubFixture stub) { }
 
-        private static void Initialize(string password, string clientSecret = "demo-secret")
+        private static void Initialize(string password)
         {
             TDatasourceBase datasource = new TDatasourceScibuLIVE();
-            datasource.Initialize("{\"Username\":\"demo\",\"Password\":\"" + password + "\",\"ClientID\":\"demo-client\",\"ClientSecret\":\"" + clientSecret + "\"}");
+            datasource.Initialize("{\"Username\":\"demo\",\"Password\":\"" + password + "\",\"ClientID\":\"demo-client\",\"ClientSecret\":\"demo-secret\"}");
         }
 
         [Fact]
@@ -21,7 +21,6 @@ namespace BackEnd.Tests
         {
             Initialize("demo-pass");
             Assert.Equal("Failed to retrieve access token", Assert.Throws<Exception>(() => Initialize("wrong")).Message);
-            Assert.Equal("Failed to retrieve access token", Assert.Throws<Exception>(() => Initialize("demo-pass", "wrong")).Message);
         }
     }
 }

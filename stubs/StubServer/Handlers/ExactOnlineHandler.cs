@@ -18,9 +18,9 @@ namespace StubServer.Handlers
 
         private JObject Section => (JObject)Data["exactonline"];
 
-        private JToken Server(string host) => Section?["servers"].FirstOrDefault(s => (string)s["host"] == host);
+        private JToken ServerFor(string host) => Section?["servers"].FirstOrDefault(s => (string)s["host"] == host);
 
-        public override bool Handles(string host) => Server(host) != null;
+        public override bool Handles(string host) => ServerFor(host) != null;
 
         public override StubResponse Handle(StubRequest request)
         {
@@ -50,7 +50,7 @@ namespace StubServer.Handlers
         private StubResponse Token(StubRequest request)
         {
             var form = request.Form;
-            var server = Server(request.Host);
+            var server = ServerFor(request.Host);
             if ((string)server["clientId"] != form["client_id"] || (string)server["clientSecret"] != form["client_secret"])
                 return StubResponse.Json(new { error = "invalid_client" }, 401);
             lock (accessTokens)
