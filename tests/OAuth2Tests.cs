@@ -55,9 +55,33 @@ namespace BackEnd.Tests
             var first = Await(h => client.Authenticated += h, () => client.Authorize("example-code"));
             var previous = client.CurrentProcess.AuthenticationResult;
 
+            bool failed = false;
+            client.AuthenticationFailed += (sender, e) => failed = true;
             var refused = Await(h => client.Authenticated += h, () => client.Authenticate("spent-" + first.RefreshToken));
             Assert.Null(refused);
+            Assert.True(failed);
             Assert.Same(previous, client.CurrentProcess.AuthenticationResult);
+        }
+
+        [Fact]
+        public void RejectedOrUnsentCodeRaisesNullAndQueuedCallersWaitForTheNextExchange()
+        {
+            var process = new Process(ExampleSettings());
+            string answer = null;
+            process.GetAccessCode(token => answer = token);
+            Assert.Null(Await(h => process.Authenticated += h, () => process.AuthorizationCode = "wrong-code"));
+            Assert.Null(answer);
+            Assert.NotNull(Await(h => process.Authenticated += h, () => process.AuthorizationCode = "example-code"));
+            Assert.Equal(process.AuthenticationResult.access_token, answer);
+
+            // A token endpoint that refuses the connection.
+            string closed;
+            using (var server = new StubServer.StubServer(StubFixture.SampleData()).Start())
+                closed = server.BaseAddress.TrimEnd('/');
+            var unreachable = new Process(new Settings(
+                new ServerAuthenticationSettings(closed, "https://localhost/redirect", "/token", "", ""),
+                new ClientAuthenticationSettings("example-client", "", "example-secret")));
+            Assert.Null(Await(h => unreachable.Authenticated += h, () => unreachable.AuthorizationCode = "example-code"));
         }
 
         [Fact]

@@ -60,12 +60,11 @@ namespace BravaLor.Api.OAuth2
             progressBarConnecting.Visible = false;
             webBrowser.Visible = true;
 
-            // Any query containing "code=" ends the dialog. Only a leading "?code=" is stripped,
-            // e.g. "?code=abc" gives "abc", and any further parameters stay attached.
+            // Any query containing "code=" ends the dialog. Code is the still escaped value of
+            // the code parameter alone, e.g. "?state=x&code=abc" gives "abc", or "" without one.
             if (e.Url.Query.Contains("code="))
             {
-                //Strip code from Query string and exp.
-                Code = e.Url.Query.Replace("?code=", "");
+                Code = Array.Find(e.Url.Query.TrimStart('?').Split('&'), p => p.StartsWith("code="))?.Substring(5) ?? "";
                 // Setting DialogResult on a modal form closes it and returns from ShowDialog.
                 this.DialogResult = DialogResult.OK;
             }

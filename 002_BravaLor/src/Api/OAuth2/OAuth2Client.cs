@@ -108,22 +108,24 @@ namespace BravaLor.Api.OAuth2
             FireLog(LogLevel.Info, "Authorize application for AuthorizationCode");
 
             // Authenticate
-            var OAuthWindow = new OAuth2AuthorizationForm();
-            var url = Process.AuthenticationUri;
-            FireLog(LogLevel.Debug, "Navigate form to Url " + url);
-            OAuthWindow.Navigate(Process.AuthenticationUri);
-            // ShowDialog blocks until the form sets DialogResult or the user closes it. If the
-            // user closes it, no code is set and no event fires.
-            OAuthWindow.ShowDialog();
-            FireLog(LogLevel.Debug, "DialogResult=" + OAuthWindow.DialogResult);
-
-            if (OAuthWindow.DialogResult == DialogResult.OK)
+            using (var OAuthWindow = new OAuth2AuthorizationForm())
             {
-                FireLog(LogLevel.Info, "Use AuthorizationCode to access data");
-                FireLog(LogLevel.Trace, "AuthorizationCode received");
-                // Setting the code starts the exchange. Authenticated is raised later, on the
-                // thread that completed the request.
-                Process.AuthorizationCode = OAuthWindow.Code;
+                var url = Process.AuthenticationUri;
+                FireLog(LogLevel.Debug, "Navigate form to Url " + url);
+                OAuthWindow.Navigate(Process.AuthenticationUri);
+                // ShowDialog blocks until the form sets DialogResult or the user closes it. If the
+                // user closes it, no code is set and no event fires.
+                OAuthWindow.ShowDialog();
+                FireLog(LogLevel.Debug, "DialogResult=" + OAuthWindow.DialogResult);
+
+                if (OAuthWindow.DialogResult == DialogResult.OK)
+                {
+                    FireLog(LogLevel.Info, "Use AuthorizationCode to access data");
+                    FireLog(LogLevel.Trace, "AuthorizationCode received");
+                    // Setting the code starts the exchange. Authenticated is raised later, on the
+                    // thread that completed the request.
+                    Process.AuthorizationCode = OAuthWindow.Code;
+                }
             }
         }
 
@@ -141,10 +143,13 @@ namespace BravaLor.Api.OAuth2
         }
 
         /// <summary>
-        /// Re-raises the event with this client as the sender.
+        /// Re-raises the event with this client as the sender. Null arguments mean the exchange
+        /// failed, so AuthenticationFailed is raised first.
         /// </summary>
         private void OnProcessAuthenticatedEvent(object sender, AuthenticatedEventArgs e)
         {
+            if (e == null)
+                OnProcessAuthenticationFailedEvent(sender, EventArgs.Empty);
             FireAuthenticatedEvent(e);
         }
         private void OnProcessAuthenticationFailedEvent(object sender, EventArgs e)

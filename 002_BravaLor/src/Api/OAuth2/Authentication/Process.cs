@@ -246,23 +246,35 @@ namespace BravaLor.Api.OAuth2.Authentication
                 var enc = new UTF8Encoding(false);
                 var data = enc.GetBytes(postdata);
 
-                using (var postStream = webRequest.EndGetRequestStream(a))
+                // A request that cannot be sent, such as on a refused connection, fails as a
+                // rejected code does: Authenticated fires with null arguments.
+                try
                 {
-                    postStream.Write(data, 0, data.Length);
+                    using (var postStream = webRequest.EndGetRequestStream(a))
+                    {
+                        postStream.Write(data, 0, data.Length);
+                    }
+                }
+                catch (WebException)
+                {
+                    OnAuthenticated(null);
+                    return;
                 }
 
                 webRequest.BeginGetResponse(b =>
                 {
                     try
                     {
-                        var httpResponse = (HttpWebResponse)webRequest.EndGetResponse(b);
-                        var responseData = httpResponse.GetResponseStream();
-                        var responseReader = new StreamReader(responseData);
-                        var responseText = responseReader.ReadToEnd();
+                        using (var httpResponse = (HttpWebResponse)webRequest.EndGetResponse(b))
+                        {
+                            var responseData = httpResponse.GetResponseStream();
+                            var responseReader = new StreamReader(responseData);
+                            var responseText = responseReader.ReadToEnd();
 
-                        var responseObj = JsonConvert.DeserializeObject<AuthenticationResult>(responseText);
+                            var responseObj = JsonConvert.DeserializeObject<AuthenticationResult>(responseText);
 
-                        responseAction(responseObj);
+                            responseAction(responseObj);
+                        }
                     }
                     catch (WebException eerrr)
                     {
@@ -271,7 +283,12 @@ namespace BravaLor.Api.OAuth2.Authentication
                             var responseData = eerrr.Response.GetResponseStream();
                             var responseReader = new StreamReader(responseData);
                             responseReader.ReadToEnd();
+                            eerrr.Response.Close();
                         }
+
+                        // No result is stored. Authenticated fires with null arguments, which
+                        // clears the authenticating flag.
+                        OnAuthenticated(null);
                     }
                 }, webRequest);
             }, request);
@@ -315,22 +332,29 @@ namespace BravaLor.Api.OAuth2.Authentication
                         postStream.Write(postData, 0, postData.Length);
                     }
                 }
-                catch (WebException) { }
+                catch (WebException)
+                {
+                    // As a refused refresh: the previous result is kept.
+                    OnAuthenticated(null);
+                    return;
+                }
 
                 webRequest.BeginGetResponse(b =>
                                                 {
                                                     try
                                                     {
-                                                        var httpResponse =
+                                                        using (var httpResponse =
                                                             (HttpWebResponse)
-                                                            webRequest.EndGetResponse(b);
-                                                        var responseData = httpResponse.GetResponseStream();
-                                                        var responseReader = new StreamReader(responseData);
-                                                        var responseText = responseReader.ReadToEnd();
+                                                            webRequest.EndGetResponse(b))
+                                                        {
+                                                            var responseData = httpResponse.GetResponseStream();
+                                                            var responseReader = new StreamReader(responseData);
+                                                            var responseText = responseReader.ReadToEnd();
 
-                                                        _authenticationResult =
-                                                            JsonConvert.DeserializeObject<AuthenticationResult>(
-                                                                responseText);
+                                                            _authenticationResult =
+                                                                JsonConvert.DeserializeObject<AuthenticationResult>(
+                                                                    responseText);
+                                                        }
                                                     }
                                                     catch (WebException eerrr)
                                                     {
@@ -339,6 +363,7 @@ namespace BravaLor.Api.OAuth2.Authentication
                                                             var responseData = eerrr.Response.GetResponseStream();
                                                             var responseReader = new StreamReader(responseData);
                                                             responseReader.ReadToEnd();
+                                                            eerrr.Response.Close();
                                                         }
 
                                                         // The previous result is kept. Authenticated fires
