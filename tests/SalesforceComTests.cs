@@ -67,6 +67,8 @@ namespace BackEnd.Tests
                 ["Phone"] = "+31 20 555 " + i.ToString("D4"), ["MobilePhone"] = "+31 6 555 " + i.ToString("D4")
             }));
             data["salesforce"]["batchSize"] = 200;
+            // A lead without a phone number: its endpoint ends with no records, and no error.
+            objects["Lead"]["records"][0]["Phone"] = null;
             var file = Path.GetTempFileName();
             var log = new List<string>();
             using (var server = new StubServer.StubServer(data).Start())
@@ -75,6 +77,7 @@ namespace BackEnd.Tests
             var expected = Expected(data);
             Assert.Equal(new[] { Quoted(new[] { "PhoneNumber", "PhoneLabel", "Identifier", "DisplayName", "Type" }) }.Concat(expected.Select(Quoted)), File.ReadAllLines(file));
             Assert.Contains(log, line => line.Contains("Exception in endpoint: Account"));
+            Assert.DoesNotContain(log, line => line.Contains("Exception in endpoint: Lead"));
             File.Delete(file);
         }
 

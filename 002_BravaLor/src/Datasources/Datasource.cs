@@ -159,6 +159,7 @@ namespace BravaLor.Datasources {
                         // Endpoints take this log level and report through this OnLog, so their
                         // messages are filtered at the same level on both sides.
                         endpoint.LogLevel = LogLevel;
+                        endpoint.OnLog -= new DatasourceEndpoint.EndpointLogEventHandler(datasourceEndpointOnLog);
                         endpoint.OnLog += new DatasourceEndpoint.EndpointLogEventHandler(datasourceEndpointOnLog);
                         endpoint.Test();
                     }                    
@@ -217,9 +218,9 @@ namespace BravaLor.Datasources {
                                 allEndpointsHasNoNext = false;
                         }
                         catch (DatasourceEndpointException ex) {
-                            // This also catches an endpoint whose queue was empty. A throwing
-                            // endpoint skips the HasNext check, so it cannot keep this source's
-                            // HasNext true.
+                            // This also catches an endpoint whose queue was empty before its
+                            // export completed. A throwing endpoint skips the HasNext check, so it
+                            // cannot keep this source's HasNext true.
                             fireLog(LogLevel.Error, "Exception in endpoint: "+endpoint.ToString()+", Message: "+ex.Message);
                         }
                     }

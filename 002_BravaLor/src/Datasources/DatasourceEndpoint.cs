@@ -98,8 +98,8 @@ namespace BravaLor.Datasources {
         private List<NumberReplicationDataRecord> processNumberReplicationData(int Portion) {
             try {
                 int remainingRecords = UnprocessedRecords.Count();
-                // An empty list throws rather than returning nothing; the catch below wraps that
-                // too.
+                // An empty list throws rather than returning nothing, unless the export is
+                // complete; the catch below wraps that too.
                 if (remainingRecords > 0) {
                     // Takes the smaller of Portion and what is left. Example: 120 unprocessed with
                     // Portion 500 gives 120 and leaves 0.
@@ -127,7 +127,12 @@ namespace BravaLor.Datasources {
                     return processedRecords;
                 }
 
-                throw new DatasourceEndpointException("No records to process.");
+                if (!ExportCompleted)
+                    throw new DatasourceEndpointException("No records to process.");
+
+                // The last read brought nothing new: the endpoint is finished.
+                hasNext = false;
+                return new List<NumberReplicationDataRecord>();
             }
             catch (Exception ex) {
                 throw new DatasourceEndpointException("Exception occurred in ProcessRecords()", ex);
