@@ -52,6 +52,11 @@ namespace BackEnd.Tests
             Assert.Equal("", Connected().Test());
             Assert.Equal("", Connected(serviceUrl: "").Test()); // the service url found by autodiscover
             Assert.Equal("Bind to contacts folder failed. Check the credentials", Connected("wrong").Test());
+
+            var mailbox = stub.Server.Data["ews"]["mailboxes"][0];
+            mailbox["password"] = "anna=secret";
+            try { Assert.Equal("", Connected("anna=secret").Test()); }
+            finally { mailbox["password"] = "anna-secret"; }
         }
 
         [Fact]
@@ -69,6 +74,9 @@ namespace BackEnd.Tests
             Assert.Equal("000000005A1C0B2E9D3F4A6B8C7D0E1F2A3B4C5D07000001", jan[8]);
             Assert.Equal("https://mail.ews.example/owa/?ItemID=AAMkAGE1-contact-1&exvsurl=1&viewmodel=PersonaCardViewModelFactory", jan[9]);
             Assert.Equal(new[] { "Eva", "", "Bakker", "Eva Bakker", "", "+31 30 555 0201", "" }, rows[3].Take(7));
+
+            // No contact asked for: the labels and the field map alone.
+            Assert.Equal(new List<string>[] { Labels.ToList(), rows[1] }, Split(Connected().RequestData(0)).Select(Split));
         }
 
         [Fact]

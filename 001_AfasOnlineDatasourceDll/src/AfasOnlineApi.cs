@@ -184,8 +184,9 @@ namespace AfasOnlineDatasourceDll
         }
 
         /// <summary>
-        /// Expects "key=value" pairs separated by commas: environmentid, userid and password. Keys
-        /// missing from the string leave earlier values in place. A duplicate key or a pair without
+        /// Expects "key=value" pairs separated by commas: environmentid, userid and password; a
+        /// value runs from the first '=' on. Keys missing from the string leave earlier values in
+        /// place. A duplicate key or a pair without
         /// '=' throws, and so does an empty string.
         /// </summary>
         public void SetSettings(string aSettings)
@@ -195,7 +196,7 @@ namespace AfasOnlineDatasourceDll
             string[] properties = aSettings.Split(new char[] { ',' });
             foreach (string property in properties)
             {
-                _settings.Add(property.Split(new char[] { '=' })[0], property.Split(new char[] { '=' })[1]);
+                _settings.Add(property.Split(new char[] { '=' }, 2)[0], property.Split(new char[] { '=' }, 2)[1]);
             }
 
             if (_settings.ContainsKey("environmentid")) _environmentid = _settings["environmentid"];

@@ -183,7 +183,7 @@ namespace SalesforceDatasourceDll
         /// case-sensitively, so "soapurl" and "version" must be lower case. Parsing stops at the
         /// first bad item: a pair without '=', an empty item or a repeated key makes Add or the
         /// index throw. That lands in the catch, which leaves sfSettings and JsonSettings as they
-        /// were. A value containing ',' or '=' is split or truncated.
+        /// were. A value containing ',' is split; one containing '=' is kept whole.
         /// </summary>
         public override void SetSettings(string aSettings)
         {
@@ -195,7 +195,7 @@ namespace SalesforceDatasourceDll
 
                 foreach (string temp in aSettings.Split(','))
                 {
-                    settings.Add(temp.Split('=')[0], temp.Split('=')[1]);
+                    settings.Add(temp.Split(new[] { '=' }, 2)[0], temp.Split(new[] { '=' }, 2)[1]);
                 }
 
                 // Keys that are missing default to empty strings rather than null.

@@ -139,7 +139,7 @@ namespace SalesforceDatasourceDll
 
                 foreach (string temp in aSettings.Split(','))
                 {
-                    settings.Add(temp.Split('=')[0], temp.Split('=')[1]);
+                    settings.Add(temp.Split(new[] { '=' }, 2)[0], temp.Split(new[] { '=' }, 2)[1]);
                 }
 
                 // Absent keys become empty strings, not null.

@@ -1,6 +1,8 @@
 // Stand-in for the EWS managed API's folders and items: the contacts folder, the items FindItems
 // gives (a Contact for the item class IPM.Contact, else an Item), a contact's name and phone
-// numbers, and the paged view. Their properties are what the stub server's EwsHandler sent.
+// numbers, and the paged view (a page size of at least one). Their properties are what the stub
+// server's EwsHandler sent.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,6 +127,8 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ItemView(int pageSize)
         {
+            if (pageSize <= 0)
+                throw new ArgumentException("The page size must be greater than zero.", nameof(pageSize));
             PageSize = pageSize;
         }
 

@@ -250,8 +250,8 @@ namespace EWSDatasourceDll
         }
 
         /// <summary>
-        /// Expects "key=value" pairs separated by commas. Keys missing from the string leave
-        /// earlier values in place. A duplicate key or a pair without '=' throws, and so does an
+        /// Expects "key=value" pairs separated by commas; a value runs from the first '=' on. Keys
+        /// missing from the string leave earlier values in place. A duplicate key or a pair without '=' throws, and so does an
         /// empty string.
         /// </summary>
         public void SetSettings(string aSettings)
@@ -261,7 +261,7 @@ namespace EWSDatasourceDll
             string[] properties = aSettings.Split(new char[] { ',' });
             foreach (string property in properties)
             {
-                _settings.Add(property.Split(new char[] { '=' })[0], property.Split(new char[] { '=' })[1]);
+                _settings.Add(property.Split(new char[] { '=' }, 2)[0], property.Split(new char[] { '=' }, 2)[1]);
             }
 
             if (_settings.ContainsKey("username")) _username = _settings["username"];

@@ -236,6 +236,8 @@ namespace EWSDatasourceDll
             // Page size is the smaller of the folder total and Count. For example, a total of 250
             // with Count 100 gives 100. Only this one page is fetched.
             var num = this._contactsfolder.TotalCount < Count ? this._contactsfolder.TotalCount : Count;
+            // A page holds at least one item, so an empty folder or a Count of 0 gives no rows.
+            if (num < 1) return list;
             ItemView itemView = new ItemView(num);
             PropertySet propertySet = new PropertySet(BasePropertySet.FirstClassProperties);
             ExtendedPropertyDefinition extendedPropertyDefinition = new ExtendedPropertyDefinition(4095, MapiPropertyType.Binary);
