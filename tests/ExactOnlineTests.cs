@@ -73,6 +73,8 @@ namespace BackEnd.Tests
             var key = @"SOFTWARE\BravaLor\Datasources\ExactOnline";
             string Stored(string name) =>
                 RUCS2017Protection.UnencryptRegistry(Registry.LocalMachine.OpenSubKey(key).GetValue(integration + name).ToString(), "");
+            void Store(string name, string value) =>
+                Registry.LocalMachine.OpenSubKey(key, true).SetValue(integration + name, RUCS2017Protection.EncryptRegistry(value, ""));
             try
             {
                 // An empty access token is refreshed before the first request, so no 401 comes.
@@ -82,9 +84,12 @@ namespace BackEnd.Tests
                 Assert.Equal(7, datasource.GetData(new TDatasourceDataRequest()).Sum(b => b.Count));
                 Assert.DoesNotContain(log, l => l.Contains("Unauthorized"));
                 Assert.Equal("exact-refresh-token", Stored("_initialrefreshtoken"));
+                // The refresh gave new tokens, which are stored: the settings' one is spent.
+                Assert.NotEqual("exact-refresh-token", Stored("_refreshtoken"));
 
                 // Stored tokens that went stale are refreshed on the 401 and stored again; the
                 // next run starts from them.
+                Store("_accesstoken", "stale-token");
                 var stale = Datasource(new List<string>(), integration);
                 stale.Initialize(Settings("stale-token"));
                 Assert.Equal(7, stale.GetData(new TDatasourceDataRequest()).Sum(b => b.Count));
@@ -98,6 +103,13 @@ namespace BackEnd.Tests
                 Assert.Equal(7, next.GetData(new TDatasourceDataRequest()).Sum(b => b.Count));
                 Assert.DoesNotContain(log, l => l.Contains("Unauthorized"));
                 Assert.Equal(refreshed, Stored("_accesstoken"));
+
+                // GetInfo "Divisions" also refreshes an empty access token and stores the new tokens.
+                Store("_accesstoken", "");
+                var divisions = Datasource(new List<string>(), integration);
+                divisions.Initialize(Settings(""));
+                Assert.Equal(3, ((IEnumerable<DivisionItem>)divisions.GetInfo("Divisions")).Count());
+                Assert.NotEqual("exact-refresh-token", Stored("_refreshtoken"));
             }
             finally
             {

@@ -393,10 +393,12 @@ namespace RUCS2017DatasourceExactOnline2022
                     {
                         GetInitialTokens();
                         // An empty access token triggers an immediate refresh using the stored
-                        // refresh token.
+                        // refresh token; the new tokens are stored, as the spent one is no longer
+                        // valid.
                         if (string.IsNullOrEmpty(mAccessToken))
                         {
                             RefreshTokens();
+                            RegistryWriteTokens(mAccessToken, mRefreshToken);
                         }
                     }
                     // Or settings
@@ -621,8 +623,7 @@ namespace RUCS2017DatasourceExactOnline2022
             FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading registry tokens");
             try
             {
-                RegistryKey lResult;
-                lResult = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, false);
+                using RegistryKey lResult = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, false);
                 if (lResult != null)
                 {
                     string lRegistryKeyAccessToken = IntegrationGuid + "_accesstoken";
@@ -649,10 +650,9 @@ namespace RUCS2017DatasourceExactOnline2022
             FireLogEvent(TDatasourceLogLevelEnum.Debug, "Writing registry tokens");
             try
             {
-                RegistryKey lResult;
                 // Opening for write first avoids recreating an existing key; creating under
                 // LocalMachine needs write access to that hive, and a failure is only logged.
-                lResult = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Registry.LocalMachine.CreateSubKey(cTokensRegistryKey, true);
+                using RegistryKey lResult = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Registry.LocalMachine.CreateSubKey(cTokensRegistryKey, true);
                 if (lResult != null)
                 {
                     string lRegistryKeyAccessToken = IntegrationGuid + "_accesstoken";
@@ -755,11 +755,12 @@ namespace RUCS2017DatasourceExactOnline2022
             if (!string.IsNullOrEmpty(IntegrationGuid))
             {
                 GetInitialTokens();
-                // Only an empty access token is refreshed here; an expired one is refreshed later
-                // when a request returns 401.
+                // Only an empty access token is refreshed here, and the new tokens are stored; an
+                // expired one is refreshed later when a request returns 401.
                 if (string.IsNullOrEmpty(mAccessToken))
                 {
                     RefreshTokens();
+                    RegistryWriteTokens(mAccessToken, mRefreshToken);
                 }
             }
             // Or settings
