@@ -34,6 +34,10 @@ namespace BackEnd.Tests
             Assert.Contains("Error Http Status Code: Unauthorized", log);
             Assert.False(datasource.Failed);
 
+            // Batches of two rows: each call goes on after the contacts already read.
+            var batches = Initialized("demo-xcode", log).GetData(new TDatasourceDataRequest { RequestSize = 2 }).ToList();
+            Assert.Equal(rows, batches.SelectMany(batch => batch));
+
             // The sign-in sends the settings' X-Code, so an unknown one gets no token.
             Assert.Equal("Unable to get accesstoken.", Assert.Throws<ArgumentException>(() => Initialized("other-xcode", log)).Message);
         }

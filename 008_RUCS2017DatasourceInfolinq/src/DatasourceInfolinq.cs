@@ -41,10 +41,11 @@ namespace RUCS2017DatasourceInfolinq
         {
 
             // The whole contact list is fetched on every call that gets past this check, and
-            // _contactCount keeps growing across calls. Once it reaches the list size,
-            // _totalContact < _contactCount stays false and the method returns false, which ends
-            // the import. On the first call _totalContact is -1, so the fetch always runs.
-            if (_totalContact == -1 || _totalContact < _contactCount)
+            // _contactCount keeps growing across calls, so each call goes on after the contacts
+            // already read. Once it reaches the list size, _totalContact > _contactCount is false
+            // and the method returns false, which ends the import. On the first call
+            // _totalContact is -1, so the fetch always runs.
+            if (_totalContact == -1 || _totalContact > _contactCount)
             {
                 // A null response means every attempt failed or re-authorization ran out. That is
                 // reported through Failed and a false return rather than an exception.
@@ -60,7 +61,7 @@ namespace RUCS2017DatasourceInfolinq
                                 // nothing here catches.
                                 JArray ContactJson = (JArray)JsonConvert.DeserializeObject(Rstream.ReadToEnd());
                                 _totalContact = ContactJson.Count();
-                                foreach (JObject contact in ContactJson)
+                                foreach (JObject contact in ContactJson.Skip(_contactCount))
                                 {
                                     // This counts contacts, not records. It advances even when the
                                     // contact throws below or yields no usable phone, so one
@@ -247,11 +248,14 @@ namespace RUCS2017DatasourceInfolinq
                 {
                     FireLogEvent(TDatasourceLogLevelEnum.Warning, $"WebException: {ex.Message}");
                     HttpWebResponse exceptionResponse = ex.Response as HttpWebResponse;
-                    FireLogEvent(TDatasourceLogLevelEnum.Error, $"Http Status Code: {exceptionResponse?.StatusCode}");
+                    HttpStatusCode? exceptionStatusCode = exceptionResponse?.StatusCode;
+                    // The error response is closed before any new request is made.
+                    ex.Response?.Close();
+                    FireLogEvent(TDatasourceLogLevelEnum.Error, $"Http Status Code: {exceptionStatusCode}");
                     // Only 401 triggers a fresh token and a recursive attempt with one fewer
                     // retry. With aRetries = 3, that gives up to 4 requests in total before this
                     // returns null.
-                    if (exceptionResponse?.StatusCode == HttpStatusCode.Unauthorized)
+                    if (exceptionStatusCode == HttpStatusCode.Unauthorized)
                     {
                         if (aRetries != 0)
                         {
