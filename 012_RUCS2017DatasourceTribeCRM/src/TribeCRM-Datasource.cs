@@ -423,7 +423,7 @@ namespace RUCS2017DatasourceTribeCRM
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading TribeCRM initialrefreshtoken");
                 // CreateSubKey opens the key or creates it, so a first run does not throw here; a
                 // missing value then throws on ToString and is caught.
-                RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
+                using RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
                 // The value name is scoped per integration, so several TribeCRM datasources on one
                 // machine keep separate tokens.
                 string aValue = aKey.GetValue(IntegrationGuid + " InitialRefreshToken").ToString();
@@ -450,7 +450,7 @@ namespace RUCS2017DatasourceTribeCRM
             try
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, "Reading TribeCRM refreshtoken");
-                RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
+                using RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
                 string aValue = aKey.GetValue(IntegrationGuid).ToString();
                 byte[] aProtectedValue = Convert.FromBase64String(aValue);
                 byte[] aPlainValue = ProtectedData.Unprotect(aProtectedValue, cRegistryExtraPass, DataProtectionScope.LocalMachine);
@@ -476,7 +476,7 @@ namespace RUCS2017DatasourceTribeCRM
                 byte[] aPlainValue = System.Text.Encoding.Unicode.GetBytes(aRefreshToken);
                 byte[] aProtectedValue = ProtectedData.Protect(aPlainValue, cRegistryExtraPass, DataProtectionScope.LocalMachine);
                 string aValue = Convert.ToBase64String(aProtectedValue);
-                RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
+                using RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
                 aKey.SetValue(IntegrationGuid + " InitialRefreshToken", aValue);
             }
             catch (Exception e)
@@ -497,7 +497,7 @@ namespace RUCS2017DatasourceTribeCRM
                 byte[] aPlainValue = System.Text.Encoding.Unicode.GetBytes(aRefreshToken);
                 byte[] aProtectedValue = ProtectedData.Protect(aPlainValue, cRegistryExtraPass, DataProtectionScope.LocalMachine);
                 string aValue = Convert.ToBase64String(aProtectedValue);
-                RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
+                using RegistryKey aKey = Registry.LocalMachine.CreateSubKey(cRegistryBase);
                 aKey.SetValue(IntegrationGuid, aValue);
             }
             catch (Exception e)
