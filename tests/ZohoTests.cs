@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using BravaLor.Datasource2;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -95,6 +96,12 @@ namespace BackEnd.Tests
             var info = (IDictionary<string, object>)datasource.GetInfo("ActiveSettings");
             Assert.Equal("given", info["AccessToken"]);
             Assert.True((DateTime)info["ExpireAt"] <= DateTime.UtcNow);
+            // The service refuses that token: the contacts request fails once and ends the import.
+            Exception error = null;
+            var import = new Thread(() => error = Record.Exception(() => datasource.GetData(new TDatasourceDataRequest()).ToList())) { IsBackground = true };
+            import.Start();
+            Assert.True(import.Join(TimeSpan.FromSeconds(30)), "the failing request was repeated");
+            Assert.StartsWith("Error querying contact: ", error?.Message);
 
             var refused = Assert.Throws<WebException>(() => datasource.Initialize("{\"Domain\":\".eu\",\"RefreshToken\":\"spent\"}"));
             Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)refused.Response).StatusCode);

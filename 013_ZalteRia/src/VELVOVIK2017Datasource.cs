@@ -200,9 +200,8 @@ namespace ZalteRia
                 // to 100 records is added at once.
                 while ((aList.Count < aRequestSize) && (!mContactsDone))
                 {
-                    // Errors are caught and logged inside this call and never reach the catch
-                    // below. A page that keeps failing leaves mContactsDone false and mContactPage
-                    // unchanged, so the loop would request the same page again.
+                    // Errors are logged inside this call and passed on to the catch below, so a
+                    // page that fails ends the import instead of being requested again.
                     AddDatasourceRowsContacts(aList);
                     FireProgressInfoEvent(TDatasourceStatusEnum.Import, mContactsFound + mLeadsFound + mAccountsFound, aTotal);
                 }
@@ -291,8 +290,8 @@ namespace ZalteRia
                 request.Headers.Add("Authorization", $"Zoho-oauthtoken {mAccessToken}");
                 request.Accept = "application/json";
                 request.Method = "GET";
-                // The timeout is in milliseconds. A timeout ends up in the catch below and is only
-                // logged.
+                // The timeout is in milliseconds. A timeout ends up in the catch below, which logs
+                // it and passes it on.
                 request.Timeout = 5000; // 5 seconds
 
                 // get response as string
@@ -410,6 +409,7 @@ namespace ZalteRia
             catch (Exception e)
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading contact. {e.Message}");
+                throw;
             }
         }
 
@@ -536,6 +536,7 @@ namespace ZalteRia
             catch (Exception e)
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading lead. {e.Message}");
+                throw;
             }
         }
 
@@ -664,6 +665,7 @@ namespace ZalteRia
             catch (Exception e)
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Error, $"Error reading account. {e.Message}");
+                throw;
             }
         }
 
