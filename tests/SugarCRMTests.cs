@@ -42,6 +42,30 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "Anna Berg", "https://sugarcrm.example/#Contacts/c1", "+31 20 555 0101", "", "", "+31 6 5550 0102", "" }, rows[0]);
             Assert.Equal(new[] { "Example Trading", "https://sugarcrm.example/#Accounts/a1", "+31 10 555 0501", "+31 10 555 0502", "", "", "" }, rows[4]);
             Assert.Contains("Warning Http Status Code: Unauthorized", log);
+
+            // Batches of two, the last contact and the first lead sharing one. The first batch
+            // comes from this server; a new one knows neither token, so the refresh is refused,
+            // and the request is made again after a new sign-in.
+            var paged = Datasource("", log);
+            paged.Initialize(Settings);
+            var pages = paged.GetData(new TDatasourceDataRequest { RequestSize = 2 }).Select(b => string.Join(" ", b.Select(r => r[1].Substring(r[1].LastIndexOf('/') + 1)))).GetEnumerator();
+            Assert.True(pages.MoveNext());
+            var names = new List<string> { pages.Current };
+            using (var server = new StubServer.StubServer(StubFixture.SampleData()).Start())
+            {
+                StubServer.HttpsRouting.Install(server.BaseAddress);
+                try
+                {
+                    while (pages.MoveNext())
+                        names.Add(pages.Current);
+                }
+                finally
+                {
+                    StubServer.HttpsRouting.Install(stub.Server.BaseAddress);
+                }
+            }
+            Assert.False(paged.Failed, string.Join("\n", log));
+            Assert.Equal(new[] { "c1 c2", "c3 l1", "l2 a1", "a2" }, names);
         }
 
         [Fact]

@@ -94,13 +94,13 @@ namespace EvbeTo
                     _pagenumber = aRequestSize;
                 }
 
-                // The page size is put into max_num, so each request asks for no more rows than
-                // the caller wants in one call.
-                string sendurlcontacts = _url + "rest/v11/Contacts?fields=id,name,phone_home,phone_mobile,phone_work,phone_other,phone_fax,assistant,assistant_phone&max_num=" + _pagenumber;
-                string sendurlleads = _url + "rest/v11/Leads?fields=id,name,phone_home,phone_mobile,phone_work,phone_other,phone_fax,assistant,assistant_phone&max_num=" + _pagenumber;
+                // max_num is the page size less what this call already took, so each request asks
+                // for no more rows than the caller still wants in this call.
+                string sendurlcontacts = _url + "rest/v11/Contacts?fields=id,name,phone_home,phone_mobile,phone_work,phone_other,phone_fax,assistant,assistant_phone&max_num=";
+                string sendurlleads = _url + "rest/v11/Leads?fields=id,name,phone_home,phone_mobile,phone_work,phone_other,phone_fax,assistant,assistant_phone&max_num=";
                 // Accounts ask for phone_fax, but only phone_office and phone_alternative are read
                 // below.
-                string sendurlaccounts = _url + "rest/v11/Accounts?fields=id,name,phone_fax,phone_office,phone_alternative&max_num=" + _pagenumber;
+                string sendurlaccounts = _url + "rest/v11/Accounts?fields=id,name,phone_fax,phone_office,phone_alternative&max_num=";
 
                 try
                 {
@@ -112,7 +112,7 @@ namespace EvbeTo
                     // are not touched.
                     while (_nextoffsetContacts != "-1" && addedcounter < aRequestSize)
                     {
-                        string offsetcontacturl = sendurlcontacts + "&offset=" + _nextoffsetContacts;
+                        string offsetcontacturl = sendurlcontacts + (_pagenumber - addedcounter) + "&offset=" + _nextoffsetContacts;
                         WebResponse contactresponse = GetWebResponse(offsetcontacturl);
                         if (contactresponse != null)
                         {
@@ -145,9 +145,9 @@ namespace EvbeTo
                                     aIndex += 1;
                                     if (records == null) continue;
                                     aList.Add(records);
-                                    // Breaking here leaves the rest of the fetched page unread,
-                                    // but _nextoffsetContacts already points past the whole page,
-                                    // so those records are not requested again.
+                                    // A page holds no more than still fits, so the request size
+                                    // is reached only at its last record, and
+                                    // _nextoffsetContacts points at the first record not read.
                                     if (addedcounter >= aRequestSize) break;
                                     if (aIndex >= aTotal) break;
                                 }
@@ -169,7 +169,7 @@ namespace EvbeTo
 
                     while (_nextoffsetLeads != "-1" && addedcounter < aRequestSize)
                     {
-                        string offsetleadsurl = sendurlleads + "&offset=" + _nextoffsetLeads;
+                        string offsetleadsurl = sendurlleads + (_pagenumber - addedcounter) + "&offset=" + _nextoffsetLeads;
                         WebResponse leadresponse = GetWebResponse(offsetleadsurl);
                         if (leadresponse != null)
                         {
@@ -216,7 +216,7 @@ namespace EvbeTo
 
                     while (_nextoffsetAccounts != "-1" && addedcounter < aRequestSize)
                     {
-                        string offsetaccountsurl = sendurlaccounts + "&offset=" + _nextoffsetAccounts;
+                        string offsetaccountsurl = sendurlaccounts + (_pagenumber - addedcounter) + "&offset=" + _nextoffsetAccounts;
                         WebResponse accountresponse = GetWebResponse(offsetaccountsurl);
                         if (accountresponse != null)
                         {
@@ -486,11 +486,10 @@ namespace EvbeTo
             // here.
             Login();
 
-            int countleads = 0,countcontacts = 0,countaccounts = 0;
+            int countleads = -1,countcontacts = -1,countaccounts = -1;
             #region Contacts
-            // Each count is fetched on its own, so a failure only logs an error and leaves that
-            // count at 0. The total is then too low, and paging may stop early because aIndex
-            // reaches aTotal.
+            // Each count is fetched on its own. One that cannot be read stays at -1 and leaves the
+            // total unknown (null), so paging goes on until the offsets report the end.
             try
             {
                 string sendurl = _url + "rest/v11/Contacts/count";
@@ -557,6 +556,7 @@ namespace EvbeTo
             }
             #endregion // Accounts
 
+            if (countcontacts < 0 || countleads < 0 || countaccounts < 0) return null;
             return (int)countcontacts + (int)countleads + (int)countaccounts;
         }
 
@@ -644,13 +644,13 @@ namespace EvbeTo
                     }
                     catch
                     {
-                        // retries is a local that starts at 0 and is raised at most once per call.
-                        // With the default aRetries of 3, the else branch is never reached, and
-                        // after Login the method still returns null.
+                        // After Login the request is made again with one retry fewer; once aRetries
+                        // runs out, the else branch ends it and null is returned.
                         retries = retries + 1;
                         if (retries < aRetries)
                         {
                             Login();
+                            response = GetWebResponse(aUrl, aRetries - 1);
                         }
                         else
                         {
