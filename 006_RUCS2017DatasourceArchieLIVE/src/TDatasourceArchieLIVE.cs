@@ -89,8 +89,9 @@ namespace RUCS2017DatasourceArchieLIVE
                 throw new ArgumentException("Missing parameter ApiKey");
 
             // Trailing slashes are stripped so appending "/api/authenticate" never yields a double
-            // slash.
+            // slash. A plain "http:" scheme is dropped, so that domain is reached over https too.
             mDomain = mSettings.Domain.TrimEnd(new char[] { '/' });
+            if (mDomain.StartsWith("http://")) mDomain = mDomain.Substring("http:".Length);
             String prefix = mDomain.StartsWith("https://") ? "" : mDomain.StartsWith("//") ? "https:" : "https://";
             mDomain = prefix + mDomain;
 
