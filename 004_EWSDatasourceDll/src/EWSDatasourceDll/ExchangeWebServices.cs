@@ -251,8 +251,8 @@ namespace EWSDatasourceDll
 
         /// <summary>
         /// Expects "key=value" pairs separated by commas; a value runs from the first '=' on. Keys
-        /// missing from the string leave earlier values in place. A duplicate key or a pair without '=' throws, and so does an
-        /// empty string.
+        /// missing from the string leave earlier values in place. A duplicate key or a pair without
+        /// '=' throws, and so does an empty string.
         /// </summary>
         public void SetSettings(string aSettings)
         {
